@@ -1,0 +1,2 @@
+namespace ValroRia.Core.Models;
+public sealed record ModerationResponse(string Code, string Message);
