@@ -168,6 +168,21 @@ public partial class MainWindow
 
     private void QuickGenerator(object sender, Microsoft.UI.Xaml.RoutedEventArgs e) => ShowPage(GeneratorPage);
 
+    /// <summary>
+    /// Network operations go to ShellViewModel's checks, which send one request; every other
+    /// operation runs locally in the tool engine through the Tools view model's command.
+    /// </summary>
+    private async void RunTool(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    {
+        if (VM.Tool.SelectedOperation is { IsNetwork: true } operation) await VM.RunAuthorizedHeaderCheckAsync(operation.Id);
+        else if (VM.Tool.RunCommand.CanExecute(null)) await VM.Tool.RunCommand.ExecuteAsync(null);
+    }
+
+    private void SelectOperation(object sender, Microsoft.UI.Xaml.Controls.ItemClickEventArgs e)
+    {
+        if (e.ClickedItem is ValroRia.Core.Tools.ToolOperation operation) VM.Tool.SelectedOperation = operation;
+    }
+
     private async void OpenRepository(object sender, Microsoft.UI.Xaml.Controls.ItemClickEventArgs e)
     {
         await VM.Guard(async () =>
