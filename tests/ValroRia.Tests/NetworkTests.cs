@@ -91,10 +91,10 @@ public class NetworkTests
             using var client = await listener.AcceptTcpClientAsync();
             using var tls = new SslStream(client.GetStream());
             await tls.AuthenticateAsServerAsync(certificate);
-            await tls.ReadAsync(new byte[1]);
         });
 
         var report = await new AuthorizedHttpHeaderChecker(new HttpClient()).InspectTlsAsync($"127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
+        await server;
         listener.Stop();
 
         Assert.Contains("Субъект: CN=valroria.test", report);
