@@ -66,12 +66,13 @@ public sealed class LocalStore(string path)
         using var connection = await OpenAsync();
         using var command = connection.CreateCommand();
         command.CommandText = "SELECT id, title, content, pinned, favorite, updated_at FROM notes ORDER BY pinned DESC, updated_at DESC";
+        var term = query.Trim();
         var notes = new List<Note>();
         using var reader = await command.ExecuteReaderAsync();
         while (await reader.ReadAsync())
         {
             var note = new Note(reader.GetString(0), reader.GetString(1), reader.GetString(2), reader.GetBoolean(3), reader.GetBoolean(4), reader.GetDateTimeOffset(5));
-            if (string.IsNullOrWhiteSpace(query) || note.Title.Contains(query.Trim(), StringComparison.OrdinalIgnoreCase) || note.Content.Contains(query.Trim(), StringComparison.OrdinalIgnoreCase))
+            if (term.Length == 0 || note.Title.Contains(term, StringComparison.OrdinalIgnoreCase) || note.Content.Contains(term, StringComparison.OrdinalIgnoreCase))
                 notes.Add(note);
         }
         return notes;
