@@ -6,7 +6,7 @@ using Windows.Storage;
 
 namespace ValroRia.Desktop.Services;
 
-/// <summary>Profile pictures kept on this computer only, one a account, under the data directory.</summary>
+/// <summary>Profile pictures kept on this computer only, one per account, under the data directory.</summary>
 public sealed class AvatarStore(string dataDirectory)
 {
     private const long MaxBytes = 10 * 1024 * 1024;
