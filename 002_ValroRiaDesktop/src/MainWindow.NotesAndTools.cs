@@ -207,7 +207,7 @@ public partial class MainWindow
             // becomes %26, so it cannot start a new query parameter.
             var subject = Uri.EscapeDataString($"{ContactCategory.SelectedItem}: {ContactSubject.Text}");
             var body = Uri.EscapeDataString(ContactBody.Text);
-            _ = await Windows.System.Launcher.LaunchUriAsync(new Uri($"mailto:{Uri.EscapeDataString(address.Address)}?subject={subject}&body={body}"));
+            _ = await Windows.System.Launcher.LaunchUriAsync(new Uri($"mailto:{address.Address}?subject={subject}&body={body}"));
         });
     }
 }
