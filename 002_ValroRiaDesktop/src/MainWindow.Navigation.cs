@@ -137,9 +137,9 @@ public partial class MainWindow
         opacity.Duration = TimeSpan.FromMilliseconds(190);
         visual.StartAnimation("Opacity", opacity);
         var slide = compositor.CreateVector3KeyFrameAnimation();
-        var start = visual.Offset;
+        var start = page.ActualOffset;
         // The page fades in over 190 ms and slides 10 px in from the right over 230 ms, ending at
-        // its current offset.
+        // its layout offset, which a stopped slide does not displace.
         slide.InsertKeyFrame(0, start + new Vector3(10, 0, 0));
         slide.InsertKeyFrame(1, start);
         slide.Duration = TimeSpan.FromMilliseconds(230);

@@ -16,6 +16,11 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     /// </summary>
     private bool closeReady;
     /// <summary>
+    /// True while a close attempt is saving or showing its retry dialog, so a second close press is
+    /// only cancelled and never opens a second dialog.
+    /// </summary>
+    private bool closing;
+    /// <summary>
     /// Created in OnLoaded, so it is still null if the window closes before loading finishes.
     /// </summary>
     private Microsoft.UI.Dispatching.DispatcherQueueTimer? moderationTimer;
@@ -111,6 +116,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         // This must be set before the first await, because the handler returns to the caller at
         // that point.
         e.Cancel = true;
+        if (closing) return;
+        closing = true;
         moderationTimer?.Stop();
         await VM.FlushNotesAsync();
         while (VM.HasUnsavedNotes)
@@ -131,6 +138,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         }
         if (VM.HasUnsavedNotes)
         {
+            closing = false;
             moderationTimer?.Start();
         }
         else

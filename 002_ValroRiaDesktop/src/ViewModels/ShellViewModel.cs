@@ -283,9 +283,10 @@ public partial class ShellViewModel : ObservableObject
         }
         finally
         {
-            // A successful token exchange rotates the supplied refresh token.
-            await vault.SaveAsync(RememberMe ? account.Session : null);
-            accountGate.Release();
+            // A successful token exchange rotates the supplied refresh token. The gate is released
+            // even when the vault write fails, as in AccountAction.
+            try { await vault.SaveAsync(RememberMe ? account.Session : null); }
+            finally { accountGate.Release(); }
         }
     }
 
