@@ -122,8 +122,7 @@ public sealed class LinuxToolRunner
         {
             await process.WaitForExitAsync(linked.Token);
             // Output is stdout followed by stderr, not interleaved in time order.
-            var combinedOutput = await stdoutTask + "\n" + await stderrTask;
-            return new ProcessResult(process.ExitCode, combinedOutput.Trim());
+            return new ProcessResult(process.ExitCode, (await stdoutTask + "\n" + await stderrTask).Trim());
         }
         catch (OperationCanceledException)
         {

@@ -621,8 +621,7 @@ public partial class ShellViewModel : ObservableObject
         foreach (var notice in profile.ModerationNotices ?? [])
             ModerationWarnings.Add(notice);
         ModerationWarningText = ModerationWarnings.Count == 0 ? "" : $"Предупреждений: {ModerationWarnings.Count}. Последнее: {ModerationWarnings[0].Reason}";
-        var avatar = await avatars.LoadAsync(profile.Id);
-        ProfileAvatar = avatar; ProfileRoleName = RoleCatalog.RussianName(role);
+        ProfileAvatar = await avatars.LoadAsync(profile.Id); ProfileRoleName = RoleCatalog.RussianName(role);
         ProfileRoleBrush = RoleOption.CreateBrush(RoleCatalog.Color(role));
         ProfileText = $"{profile.UserName}\n{profile.Email}\nТариф: {profile.Plan}\nПочта подтверждена\nДата регистрации: {profile.CreatedAt:d}";
         // Any successful profile load lifts the moderation lock, both in memory and in the
@@ -740,8 +739,7 @@ public partial class ShellViewModel : ObservableObject
     {
         if (ProfileAccountId is null) throw new InvalidOperationException("Войдите в профиль, чтобы добавить аватар.");
         await avatars.SaveAsync(ProfileAccountId, file);
-        var image = await avatars.LoadAsync(ProfileAccountId);
-        ProfileAvatar = image;
+        ProfileAvatar = await avatars.LoadAsync(ProfileAccountId);
     }, "Аватар сохранён на этом компьютере.");
 
     public Task RemoveProfileAvatarAsync() => AccountAction(async () =>
@@ -836,17 +834,14 @@ public partial class ShellViewModel : ObservableObject
 
     private async Task LoadPreferences()
     {
-        var list = await local.GetSettingAsync("listMode");
-        ListMode = list == "true";
-        var rememberWindowValue = await local.GetSettingAsync("rememberWindow");
-        RememberWindow = rememberWindowValue != "false";
-        var rememberPageValue = await local.GetSettingAsync("rememberPage");
-        RememberPage = rememberPageValue != "false";
+        ListMode = await local.GetSettingAsync("listMode") == "true";
+        RememberWindow = await local.GetSettingAsync("rememberWindow") != "false";
+        RememberPage = await local.GetSettingAsync("rememberPage") != "false";
         // Width is clamped to 640–7680 and height to 480–4320. A value that does not parse keeps
         // the 1440×900 default.
-        var width = await local.GetSettingAsync("windowWidth"); if (int.TryParse(width, out var value)) SavedWidth = Math.Clamp(value, 640, 7680);
-        var height = await local.GetSettingAsync("windowHeight"); if (int.TryParse(height, out value)) SavedHeight = Math.Clamp(value, 480, 4320);
-        var page = await local.GetSettingAsync("lastPage"); LastPage = page ?? "tools";
+        if (int.TryParse(await local.GetSettingAsync("windowWidth"), out var value)) SavedWidth = Math.Clamp(value, 640, 7680);
+        if (int.TryParse(await local.GetSettingAsync("windowHeight"), out value)) SavedHeight = Math.Clamp(value, 480, 4320);
+        LastPage = await local.GetSettingAsync("lastPage") ?? "tools";
         await LoadOperations("favoriteTools", FavoriteOperations);
         await LoadOperations("recentTools", RecentOperations);
         // catalogBound prevents a second subscription if preferences are loaded again.
